@@ -109,13 +109,13 @@ namespace tool
 
             // This compares the two thresholds. The upload threshold starts at 1 MB and only
             // rises, so the ratio starts from that base.
-            if (download_usage * 3 > upload_usage && download_usage > 50 * 1024 * 1024)
+            if (download_usage > upload_usage * 3 && download_usage > 50 * 1024 * 1024)
             {
                 achivement tmp = new achivement(GetType(), "Junior pirate", 10);
                 achiv.Add(tmp);
             }
 
-            if (download_usage * 10 > upload_usage && download_usage > 100 * 1024 * 1024)
+            if (download_usage > upload_usage * 10 && download_usage > 100 * 1024 * 1024)
             {
                 achivement tmp = new achivement(GetType(), "Leecher!!", 10);
                 achiv.Add(tmp);
@@ -190,19 +190,33 @@ namespace tool
 
                 for (int i = 0; i < processlist.Length; i++)
                 {
-                    started.Add(processlist[i].ProcessName);
+                    try
+                    {
+                        started.Add(processlist[i].ProcessName);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The process exited after the list was taken, so its name is gone.
+                    }
                 }
 
             }
 
             for (int i = 0; i < processlist.Length; i++)
             {
-                if (!started.Contains(processlist[i].ProcessName))
+                try
                 {
-                    started.Add(processlist[i].ProcessName);
+                    if (!started.Contains(processlist[i].ProcessName))
+                    {
+                        started.Add(processlist[i].ProcessName);
 
-                    achivement tmp = new achivement(GetType(), "Started " + processlist[i].ProcessName, 10);
-                    achiv.Add(tmp);
+                        achivement tmp = new achivement(GetType(), "Started " + processlist[i].ProcessName, 10);
+                        achiv.Add(tmp);
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process exited after the list was taken, so its name is gone.
                 }
             }
 
@@ -273,7 +287,12 @@ namespace tool
                             // samples.
                             Thread.Sleep(3000);
 
-                            process.Kill();
+                            // The popup may have been closed, or have exited, in the meantime.
+                            if (!process.HasExited)
+                            {
+                                process.Kill();
+                            }
+                            process.Dispose();
                         }
                     }
                 }

@@ -60,6 +60,30 @@ namespace tool.Tests
             }
         }
 
+        [Fact]
+        public void ProcessesKeepsPollingWhileShortLivedProgramsComeAndGo()
+        {
+            using (Process spawner = Process.Start(new ProcessStartInfo("bash", "-c \"while :; do /bin/true; done\"") { UseShellExecute = false }))
+            {
+                try
+                {
+                    // A program that exits during a poll must not stop the poller, on the first
+                    // poll or a later one.
+                    for (int i = 0; i < 20; i++)
+                    {
+                        var poller = new processes();
+                        poller.GetAchivements();
+                        poller.GetAchivements();
+                    }
+                }
+                finally
+                {
+                    spawner.Kill();
+                    spawner.WaitForExit();
+                }
+            }
+        }
+
         static long MegabytesInUse()
         {
             return Process.GetProcesses().Sum(p => p.PrivateMemorySize64) / (1024 * 1024);
@@ -89,14 +113,8 @@ namespace tool.Tests
             GC.KeepAlive(held);
         }
 
-        [Fact]
-        public async Task NetworkGrantsMegabytesBothWaysAndTheDownloaderTitle()
+        static async Task SendOverLoopback(int megabytes)
         {
-            var poller = new network();
-            Stopwatch clock = Stopwatch.StartNew();
-            // Rate counters read 0 on their first sample.
-            poller.GetAchivements();
-
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Task<long> receiving = Task.Run(() =>
@@ -118,13 +136,24 @@ namespace tool.Tests
             {
                 client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
                 byte[] chunk = new byte[1024 * 1024];
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < megabytes; i++)
                 {
                     client.GetStream().Write(chunk, 0, chunk.Length);
                 }
             }
-            Assert.Equal(8 * 1024 * 1024, await receiving);
+            Assert.Equal(megabytes * 1024 * 1024, await receiving);
             listener.Stop();
+        }
+
+        [Fact]
+        public async Task NetworkGrantsMegabytesBothWaysAndTheDownloaderTitle()
+        {
+            var poller = new network();
+            Stopwatch clock = Stopwatch.StartNew();
+            // Rate counters read 0 on their first sample.
+            poller.GetAchivements();
+
+            await SendOverLoopback(8);
 
             // Each poll adds one per-second rate, so the sample spans one second.
             Thread.Sleep(Math.Max(0, 1000 - (int)clock.ElapsedMilliseconds));
@@ -134,6 +163,16 @@ namespace tool.Tests
             Assert.Contains(names, n => Regex.IsMatch(n, "^Uploaded ([5-9]|1\\d) megabytes$"));
             Assert.Contains("Downloader", names);
             Assert.DoesNotContain("Sea captain", names);
+
+            // Loopback traffic is as much upload as download: past 100 MB that makes no pirate.
+            clock.Restart();
+            await SendOverLoopback(200);
+            Thread.Sleep(Math.Max(0, 1000 - (int)clock.ElapsedMilliseconds));
+            names = Names(poller);
+
+            Assert.Contains(names, n => Regex.IsMatch(n, "^Downloaded [12]\\d\\d megabytes$"));
+            Assert.DoesNotContain("Junior pirate", names);
+            Assert.DoesNotContain("Leecher!!", names);
         }
 
         [Fact]

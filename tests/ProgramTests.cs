@@ -39,6 +39,10 @@ namespace tool.Tests
                     lines.TryTake(out line, TimeSpan.FromSeconds(1));
                 }
                 Assert.Equal("Started " + name, line);
+
+                // Closing the popup before its 3 seconds are up does not stop the program.
+                Process.Start("pkill", "-f \"WpfApplication1.exe Started " + name + "\"").WaitForExit();
+                Assert.False(program.WaitForExit(5000));
             }
             finally
             {
