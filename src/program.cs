@@ -251,20 +251,20 @@ namespace tool
             // shows no popup, so pollers may report the same name on every poll.
             Dictionary<String, achivement> dict = new Dictionary<string, achivement>();
 
-            List<poller> thingy = new List<poller>();
+            List<poller> pollers = new List<poller>();
 
-            thingy.Add(new processes());
-            thingy.Add(new memory());
-            thingy.Add(new network());
-            thingy.Add(new cpu());
+            pollers.Add(new processes());
+            pollers.Add(new memory());
+            pollers.Add(new network());
+            pollers.Add(new cpu());
 
             int total_score = 0;
 
             while (true)
             {
-                for (int i = 0; i < thingy.Count; i++)
+                for (int i = 0; i < pollers.Count; i++)
                 {
-                    List<achivement> achivs = thingy[i].GetAchivements();
+                    List<achivement> achivs = pollers[i].GetAchivements();
 
                     for (int j = 0; j < achivs.Count; j++)
                     {
