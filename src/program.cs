@@ -57,8 +57,7 @@ namespace tool
             if (downloaded > download_usage)
             {
                 long download_MB = (long)downloaded / (1024 * 1024);
-                achivement tmp = new achivement(GetType(), "Downloaded " + download_MB + " megabytes", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Downloaded " + download_MB + " megabytes", 10));
 
                 // The next threshold is one megabyte above the whole megabytes reached. For
                 // example, 3.4 MB gives download_MB 3, so the next grant needs more than 4 MB.
@@ -69,8 +68,7 @@ namespace tool
             if (uploaded > upload_usage)
             {
                 long upload_MB = (long)uploaded / (1024 * 1024);
-                achivement tmp = new achivement(GetType(), "Uploaded " + upload_MB + " megabytes", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Uploaded " + upload_MB + " megabytes", 10));
 
                 upload_usage = upload_MB * 1024 * 1024 + (1024 * 1024);
             }
@@ -79,46 +77,39 @@ namespace tool
             // every later poll. Main keeps only the first one per name.
             if (download_usage > 5 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Downloader", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Downloader", 10));
             }
 
             if (download_usage > 500 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Sea captain", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Sea captain", 10));
             }
 
             if (download_usage > 1000 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Pirate", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Pirate", 10));
             }
 
             if (upload_usage > 150 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Seeder", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Seeder", 10));
             }
 
             if (upload_usage > 750 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Server", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Server", 10));
             }
 
             // This compares the two thresholds. The upload threshold starts at 1 MB and only
             // rises, so the ratio starts from that base.
             if (download_usage > upload_usage * 3 && download_usage > 50 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Junior pirate", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Junior pirate", 10));
             }
 
             if (download_usage > upload_usage * 10 && download_usage > 100 * 1024 * 1024)
             {
-                achivement tmp = new achivement(GetType(), "Leecher!!", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Leecher!!", 10));
             }
 
             return achiv;
@@ -158,8 +149,7 @@ namespace tool
             // gives 37, which is not above 37.2, and nothing is granted.
             if ((int)used > maxcpu)
             {
-                achivement tmp = new achivement(GetType(), "Achieved " + (int)used + "% cpu usage", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Achieved " + (int)used + "% cpu usage", 10));
 
                 maxcpu = used;
             }
@@ -210,8 +200,7 @@ namespace tool
                     {
                         started.Add(processlist[i].ProcessName);
 
-                        achivement tmp = new achivement(GetType(), "Started " + processlist[i].ProcessName, 10);
-                        achiv.Add(tmp);
+                        achiv.Add(new achivement(GetType(), "Started " + processlist[i].ProcessName, 10));
                     }
                 }
                 catch (InvalidOperationException)
@@ -327,8 +316,7 @@ namespace tool
             {
                 long memMB = usedmemory / (1024 * 1024);
 
-                achivement tmp = new achivement(GetType(), "Used " + memMB + " megabytes memory", 10);
-                achiv.Add(tmp);
+                achiv.Add(new achivement(GetType(), "Used " + memMB + " megabytes memory", 10));
 
                 // For example, 700.5 MB gives memMB 700, so the next grant needs more than 710 MB.
                 topmemory = memMB * 1024 * 1024 + (10 * 1024 * 1024);
